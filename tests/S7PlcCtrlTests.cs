@@ -16,12 +16,17 @@ namespace FenbeRen.Sharp7.Options.Tests
     /// </summary>
     public class S7PlcCtrlTests
     {
+        private static S7PlcMgr Mgr(string ipAddr)
+        {
+            return new ServiceCollection().AddLogging()
+                .AddS7PlcOptions(b => b.AddPlcItem("Plc1", new S7PlcItem { IpAddr = ipAddr }))
+                .BuildServiceProvider()
+                .GetRequiredService<S7PlcMgr>();
+        }
+
         private static async Task<S7PlcCtrl> ConnectedCtrl(string ipAddr)
         {
-            var sp = new ServiceCollection().AddLogging()
-                .AddS7PlcOptions(b => b.AddPlcItem("Plc1", new S7PlcItem { IpAddr = ipAddr }))
-                .BuildServiceProvider();
-            var ctrl = sp.GetRequiredService<S7PlcMgr>().GetPlcCtrl("Plc1");
+            var ctrl = Mgr(ipAddr).GetPlcCtrl("Plc1");
             await ctrl.EnsureConnectedAsync();
             return ctrl;
         }
@@ -71,21 +76,14 @@ namespace FenbeRen.Sharp7.Options.Tests
         [Fact]
         public void GetPlcCtrl_ThrowsForAnUnknownName()
         {
-            var sp = new ServiceCollection().AddLogging()
-                .AddS7PlcOptions(b => b.AddPlcItem("Plc1", new S7PlcItem()))
-                .BuildServiceProvider();
-
-            Assert.Throws<Exception>(() => sp.GetRequiredService<S7PlcMgr>().GetPlcCtrl("Plc2"));
+            Assert.Throws<Exception>(() => Mgr("127.0.0.20").GetPlcCtrl("Plc2"));
         }
 
         [Fact]
         public async Task EnsureConnectedAsync_ConnectsAtTheConfiguredAddress_AndAgainAfterDisconnect()
         {
             var plc = S7PlcStandIn.Start("127.0.0.21", 1);
-            var sp = new ServiceCollection().AddLogging()
-                .AddS7PlcOptions(b => b.AddPlcItem("Plc1", new S7PlcItem { IpAddr = "127.0.0.21" }))
-                .BuildServiceProvider();
-            var ctrl = sp.GetRequiredService<S7PlcMgr>().GetPlcCtrl("Plc1");
+            var ctrl = Mgr("127.0.0.21").GetPlcCtrl("Plc1");
             bool? connectedInInit = null;
 
             await ctrl.EnsureConnectedAsync(c => { connectedInInit = c.Connected; return Task.CompletedTask; });
