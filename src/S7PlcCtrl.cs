@@ -139,7 +139,9 @@ namespace FenbeRen.Sharp7.Options
                 throw new Exception(clientResult.ErrorValue.ToString());
             }
 
-            // Client is replaced only on success; on failure the previous client stays assigned.
+            // Client is replaced only on success, and the replaced one is disconnected; on failure
+            // the previous client stays assigned.
+            Client?.Disconnect();
             Client = clientResult.ResultValue;
         }
 

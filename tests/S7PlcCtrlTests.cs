@@ -85,11 +85,15 @@ namespace FenbeRen.Sharp7.Options.Tests
             var plc = S7PlcStandIn.Start("127.0.0.21", 1);
             var ctrl = Mgr("127.0.0.21").GetPlcCtrl("Plc1");
             bool? connectedInInit = null;
+            S7Client? first = null;
 
-            await ctrl.EnsureConnectedAsync(c => { connectedInInit = c.Connected; return Task.CompletedTask; });
+            await ctrl.EnsureConnectedAsync(c => { first = c; connectedInInit = c.Connected; return Task.CompletedTask; });
             Assert.False(connectedInInit);
             Assert.True((await ctrl.WriteDBAsync(1, 0, new byte[] { 5 })).IsOk);
             Assert.Equal(5, plc.DBs[1][0]);
+
+            await ctrl.EnsureConnectedAsync(force: true);
+            Assert.False(first!.Connected);
 
             await ctrl.DisconnectAsync();
             await ctrl.EnsureConnectedAsync();
