@@ -53,9 +53,9 @@ namespace FenbeRen.Sharp7.Options.Example
         /// <summary>
         /// Runs the chain: the request middleware, then the flush middleware.
         /// </summary>
-        protected override Task HandleMsgAsync(IServiceProvider sp, DevMsg devMsg, MstMsg mstMsg, DateTimeOffset scanedAt)
+        protected override Task HandleMsgAsync(IServiceProvider sp, DevMsg devMsg, MstMsg mstMsg, DateTimeOffset scannedAt)
         {
-            var ctx = new ScanContext(devMsg, mstMsg, scanedAt);
+            var ctx = new ScanContext(devMsg, mstMsg, scannedAt);
             var flush = sp.GetRequiredService<FlushMiddleware>();
             return sp.GetRequiredService<MultiplyRequestMiddleware>()
                 .InvokeAsync(ctx, c => flush.InvokeAsync(c, _ => Task.CompletedTask));

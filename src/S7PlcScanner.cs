@@ -92,13 +92,13 @@ namespace FenbeRen.Sharp7.Options
                     // when one exists.
                     var mstmsg = await GetMstMsgAsync(scanOpt);
 
-                    var scantedAt = DateTimeOffset.UtcNow;
+                    var scannedAt = DateTimeOffset.UtcNow;
 
                     //使用同一个DI Scope!
                     using (var scope = _ssf.CreateScope())
                     {
                         var sp = scope.ServiceProvider;
-                        await HandleMsgAsync(sp, devmsg, mstmsg, scantedAt);
+                        await HandleMsgAsync(sp, devmsg, mstmsg, scannedAt);
                     }
                 }
                 catch (Exception ex)
@@ -176,6 +176,6 @@ namespace FenbeRen.Sharp7.Options
 
         public abstract Task HandleErrAsync(LogLevel level, string message);
         protected abstract Task HandleMsgAsync(IServiceProvider sp, TDevMsg devMsg, TMstMsg mstMsg,
-            DateTimeOffset scanedAt);
+            DateTimeOffset scannedAt);
     }
 }
