@@ -283,12 +283,9 @@ namespace FenbeRen.Sharp7.Options
                 : FSharpResult<ValueTuple, ApiError>.NewError(S7ErrorCodeHelper.GenerateApiError(PlcName, result)));
         }
 
-        /// <summary>
-        /// Despite the parameter name, the offset is a byte address in M memory, not in a DB.
-        /// </summary>
-        public async Task<FSharpResult<TMsg, ApiError>> ReadMBAsync<TMsg>(int dbOffset)
+        public async Task<FSharpResult<TMsg, ApiError>> ReadMBAsync<TMsg>(int start)
         {
-            var result = await ReadMBAsync(dbOffset, Marshal.SizeOf<TMsg>());
+            var result = await ReadMBAsync(start, Marshal.SizeOf<TMsg>());
             if (result.IsError)
             {
                 return FSharpResult<TMsg, ApiError>.NewError(result.ErrorValue);
@@ -297,10 +294,10 @@ namespace FenbeRen.Sharp7.Options
             return FSharpResult<TMsg, ApiError>.NewOk(MarshalHelper.BytesToStruct<TMsg>(result.ResultValue));
         }
 
-        public async Task<FSharpResult<ValueTuple, ApiError>> WriteMBAsync<TMsg>(int dbOffset, TMsg msg)
+        public async Task<FSharpResult<ValueTuple, ApiError>> WriteMBAsync<TMsg>(int start, TMsg msg)
         {
             var bytesToWrite = MarshalHelper.StructToBytes(msg);
-            var result = await WriteMBAsync(dbOffset, bytesToWrite);
+            var result = await WriteMBAsync(start, bytesToWrite);
             return result;
         }
     }
