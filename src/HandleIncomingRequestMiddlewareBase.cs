@@ -73,8 +73,7 @@ namespace FenbeRen.Sharp7.Options
         {
             var reqRaised = HasReq(incoming);
             var ackRaised = HasAck(pending);
-            var shouldTakeAction = reqRaised == true && ackRaised == false;
-            return shouldTakeAction;
+            return reqRaised == true && ackRaised == false;
         }
 
         /// <summary>
@@ -85,8 +84,7 @@ namespace FenbeRen.Sharp7.Options
         {
             var reqRaised = HasReq(incoming);
             var ackRaised = HasAck(pending);
-            var shouldResetAction = reqRaised == false && ackRaised == true;
-            return shouldResetAction;
+            return reqRaised == false && ackRaised == true;
         }
 
         /// <summary>

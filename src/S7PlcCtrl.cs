@@ -257,8 +257,7 @@ namespace FenbeRen.Sharp7.Options
         public async Task<FSharpResult<ValueTuple, ApiError>> WriteDBAsync<TMsg>(int dbIndex, int dbOffset, TMsg msg)
         {
             var bytesToWrite = MarshalHelper.StructToBytes(msg);
-            var result = await WriteDBAsync(dbIndex, dbOffset, bytesToWrite);
-            return result;
+            return await WriteDBAsync(dbIndex, dbOffset, bytesToWrite);
         }
 
         #endregion
@@ -297,8 +296,7 @@ namespace FenbeRen.Sharp7.Options
         public async Task<FSharpResult<ValueTuple, ApiError>> WriteMBAsync<TMsg>(int start, TMsg msg)
         {
             var bytesToWrite = MarshalHelper.StructToBytes(msg);
-            var result = await WriteMBAsync(start, bytesToWrite);
-            return result;
+            return await WriteMBAsync(start, bytesToWrite);
         }
     }
 }
