@@ -1,10 +1,7 @@
-using System;
 using System.Threading.Tasks;
 using Itminus.Middlewares;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.FSharp.Core;
-using FenbeRen.Sharp7.Options;
 
 namespace FenbeRen.Sharp7.Options
 {

@@ -1,6 +1,5 @@
 using System;
 using Itminus.Middlewares;
-using Microsoft.Extensions.Logging;
 
 namespace FenbeRen.Sharp7.Options
 {

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;
-using FenbeRen.Sharp7.Options;
 
 namespace FenbeRen.Sharp7.Options
 {
