@@ -12,7 +12,7 @@ namespace FenbeRen.Sharp7.Options
     /// </summary>
     /// <typeparam name="TDevMsg">Dev信号的类型</typeparam>
     /// <typeparam name="TMstMsg">Mst信号的类型</typeparam>
-    /// <typeparam name="TScanContext">扫描上下文，通常形式为：ScanContext&lt;TDevMsg,&lt;TMstMsg&gt;</typeparam>
+    /// <typeparam name="TScanContext">扫描上下文，通常形式为：ScanContext&lt;TDevMsg,TMstMsg&gt;</typeparam>
     /// <typeparam name="TPlcScanner">PlcScanner,通常形式为：Demo101PlcScanner：PlcScanner&lt;TDevMsg,TMstMsg&gt;</typeparam>
     /// <typeparam name="TIncoming">可嵌套在Dev信号中的请求信号的类型，包含请求信号和参数输入</typeparam>
     /// <typeparam name="TPending">可嵌套在Mst信号中的应答信号的类型，包含应答信号和所有本次请求计算的结果(通常应答信号放在第一个属性上，并且类型为bool)</typeparam>

@@ -16,7 +16,7 @@ namespace FenbeRen.Sharp7.Options
     public class S7PlcCtrl : IDisposable
     {
         /// <summary>
-        /// 不要在基类(包括字类)的任何地方去直接使用该成员； 如需访问或操作S7Client,请统一使用CreateClientAndConnectAsync方法
+        /// 不要在基类(包括子类)的任何地方去直接使用该成员； 如需访问或操作S7Client,请统一使用CreateClientAndConnectAsync方法
         /// </summary>
         protected S7Client Client { get; set; }
 
@@ -119,7 +119,7 @@ namespace FenbeRen.Sharp7.Options
         }
 
         /// <summary>
-        /// 确保已连接到PLC)
+        /// 确保已连接到PLC
         /// </summary>
         /// <param name="initS7Client">用于初始化S7Client的回调函数，可为null</param>
         /// <param name="force">true则强制重新创建S7Client并连接</param>
@@ -127,7 +127,7 @@ namespace FenbeRen.Sharp7.Options
         /// <exception cref="Exception"></exception>
         public virtual async Task EnsureConnectedAsync(Func<S7Client, Task>? initS7Client = null, bool force = false)
         {
-            //当前连接已建立，不管怎知，统统返回吧
+            //当前连接已建立，不管怎样，统统返回吧
             if (!force && Client is not null && Client.Connected) return;
 
             //否则重新重试连接
@@ -146,7 +146,7 @@ namespace FenbeRen.Sharp7.Options
         }
 
         /// <summary>
-        /// 可重写该方法用于初始化S7Client t
+        /// 可重写该方法用于初始化S7Client
         /// </summary>
         /// <param name="client"></param>
         protected virtual Task InitializeS7Client(S7Client client)
@@ -208,7 +208,7 @@ namespace FenbeRen.Sharp7.Options
         #region DB region
 
         /// <summary>
-        /// 从PBC读取DB块
+        /// 从PLC读取DB块
         /// </summary>
         /// <param name="DB"></param>
         /// <param name="start"></param>
@@ -227,7 +227,7 @@ namespace FenbeRen.Sharp7.Options
         }
 
         /// <summary>
-        /// 将数据写入PLC的DB快
+        /// 将数据写入PLC的DB块
         /// </summary>
         /// <param name="DB"></param>
         /// <param name="start"></param>
